@@ -26,7 +26,7 @@ namespace ServerLoadingScreen
     protected override void OnPopulateMesh(VertexHelper mesh) {
       mesh.Clear();
       if (style == LoadingAnimation.Off) return;
-      if (style == LoadingAnimation.Wood) {
+      if (style == LoadingAnimation.Hammer) {
         var iron = new Color(.55f, .62f, .67f); var flame = new Color(1f, .76f, .30f);
         Line(mesh, new Vector2(-23, -7), new Vector2(23, -7), 9, new Color(.06f, .07f, .08f));
         Line(mesh, new Vector2(-21, -6), new Vector2(21, -6), 5, iron);
@@ -49,7 +49,7 @@ namespace ServerLoadingScreen
         }
         return;
       }
-      // Campfire is the fallback for any style other than Off and Wood.
+      // Campfire is the fallback for any style other than Off and Hammer.
       Line(mesh, new Vector2(-22, -22), new Vector2(22, -12), 9, new Color(.08f, .04f, .02f, .95f));
       Line(mesh, new Vector2(-22, -12), new Vector2(22, -22), 9, new Color(.08f, .04f, .02f, .95f));
       Line(mesh, new Vector2(-20, -21), new Vector2(20, -13), 4, new Color(.45f, .24f, .1f));

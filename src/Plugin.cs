@@ -316,7 +316,7 @@ namespace ServerLoadingScreen
    foreach(var session in servers.Values) StopServerSession(session);
    servers.Clear();
   }
-  void OnDestroy(){ResetClient();ClearServerSessions();harmony?.UnpatchSelf();self=null;}
+  void OnDestroy(){ResetClient();ClearServerSessions();harmony?.UnpatchAll(Id);self=null;}
   static byte[] Read(string name,int max,string folder)
   {
    var path=Path.Combine(folder,name);if(!File.Exists(path))return Array.Empty<byte>();

@@ -92,7 +92,7 @@ namespace ServerLoadingScreen
       Limits.Require(ServerId != Guid.Empty && Welcome.Length <= 200 && !Welcome.Any(char.IsControl));
       Limits.Require(LogoWidth >= .05f && LogoWidth <= .8f && LogoX >= 0 && LogoX <= 1 && LogoY >= 0 && LogoY <= 1);
       Limits.Require(MinimumDisplaySeconds >= 5f && MinimumDisplaySeconds <= 60f);
-      Limits.Require(Animation == LoadingAnimation.Wood || Animation == LoadingAnimation.Campfire || Animation == LoadingAnimation.Off);
+      Limits.Require(Animation == LoadingAnimation.Hammer || Animation == LoadingAnimation.Campfire || Animation == LoadingAnimation.Off);
       Background.Validate(false); Logo.Validate(true);
       // A logo is only allowed when a background is also present.
       Limits.Require(Background.Length != 0 || Logo.Length == 0);
