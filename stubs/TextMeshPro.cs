@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-  public enum TextAlignmentOptions { Left, Center }
+  public enum TextAlignmentOptions { Center }
 
   public sealed class TMP_FontAsset : Object { }
 

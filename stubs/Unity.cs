@@ -162,7 +162,7 @@ namespace UnityEngine
   }
 
   public enum TextureFormat { RGBA32 }
-  public enum TextureWrapMode { Repeat, Clamp }
+  public enum TextureWrapMode { Clamp }
 
   public class Texture : Object
   {

@@ -33,12 +33,11 @@ namespace UnityEngine.UI
   public sealed class VertexHelper
   {
     readonly List<Vector2> positions = new List<Vector2>();
-    readonly List<Color> colors = new List<Color>();
     readonly List<int> indices = new List<int>();
     public int currentVertCount => positions.Count;
     public int currentIndexCount => indices.Count;
-    public void Clear() { positions.Clear(); colors.Clear(); indices.Clear(); }
-    public void AddVert(Vector2 position, Color color, Vector2 uv0) { positions.Add(position); colors.Add(color); }
+    public void Clear() { positions.Clear(); indices.Clear(); }
+    public void AddVert(Vector2 position, Color color, Vector2 uv0) { positions.Add(position); }
     public void AddTriangle(int idx0, int idx1, int idx2) { indices.Add(idx0); indices.Add(idx1); indices.Add(idx2); }
   }
 }
