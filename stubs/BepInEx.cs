@@ -125,7 +125,7 @@ namespace BepInEx.Configuration
   public sealed class ConfigFile
   {
     readonly string path;
-    readonly Dictionary<string, string> stored = new Dictionary<string, string>();
+    readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
     readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
     public ConfigFile(string path) { this.path = path; Load(); }
 
@@ -135,7 +135,7 @@ namespace BepInEx.Configuration
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
     {
       var entry = new ConfigEntry<T>(section, key, defaultValue, configDescription);
-      if (stored.TryGetValue(section + "\0" + key, out var text)) entry.Parse(text);
+      if (stored.TryGetValue((section, key), out var text)) entry.Parse(text);
       entries.Add(entry);
       Save();
       return entry;
@@ -164,7 +164,7 @@ namespace BepInEx.Configuration
     {
       Load();
       foreach (var e in entries)
-        if (stored.TryGetValue(e.Section + "\0" + e.Key, out var text)) e.Parse(text);
+        if (stored.TryGetValue((e.Section, e.Key), out var text)) e.Parse(text);
     }
 
     void Load()
@@ -178,7 +178,7 @@ namespace BepInEx.Configuration
         if (line.Length == 0 || line[0] == '#') continue;
         if (line[0] == '[' && line[line.Length - 1] == ']') { section = line.Substring(1, line.Length - 2); continue; }
         int eq = line.IndexOf('=');
-        if (eq > 0) stored[section + "\0" + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+        if (eq > 0) stored[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
       }
     }
   }
