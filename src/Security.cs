@@ -327,7 +327,7 @@ namespace ServerLoadingScreen
               try { if (path != target && !System.IO.File.Exists(target)) System.IO.File.Move(path, target); System.IO.File.SetLastWriteTimeUtc(target, DateTime.UtcNow); }
               catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { }
               return b;
-            } catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { }
+            } catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { } catch (System.IO.InvalidDataException) { }
           }
           return null;
         } catch { return null; }
