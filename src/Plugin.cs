@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using BepInEx;
 using BepInEx.Configuration;
@@ -191,8 +190,7 @@ namespace ServerLoadingScreen
     // The start index rotates each tick so the shared send budget is not always spent on the same
     // connection first.
     var kv=list[(step+firstSender)%list.Length];
-    bool connectionClosed=!kv.Value.Peer.m_rpc.IsConnected();
-    if(connectionClosed)
+    if(!kv.Value.Peer.m_rpc.IsConnected())
     {
      StopServerSession(kv.Value);servers.Remove(kv.Key);
      continue;

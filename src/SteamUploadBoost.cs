@@ -89,7 +89,7 @@ internal sealed class SteamUploadBoost : IDisposable
             var con =
                 (HSteamNetConnection)Connection.GetValue(socket);
             // The connection id is an unsigned handle passed to Steam as a pointer-sized value.
-            IntPtr handle = new(unchecked((long)con.m_HSteamNetConnection));
+            IntPtr handle = new(con.m_HSteamNetConnection);
             // The request is capped at 8192 KiB, so the largest applied rate is 8192 * 1024 =
             // 8388608 bytes/s.
             int rate = Math.Min(rateKiB, 8192) * 1024;
@@ -99,13 +99,11 @@ internal sealed class SteamUploadBoost : IDisposable
                     handle, out int original, out bool inherited) ||
                 original <= 0 ||
                 original >= rate) return null;
-            var boost =
-                new SteamUploadBoost(handle, original, rate, inherited);
             if (!Set(handle, rate)) return null;
             log(
                 "Temporary Steam upload limit: " +
                 original + " -> " + rate + " bytes/s for this image transfer.");
-            return boost;
+            return new SteamUploadBoost(handle, original, rate, inherited);
         }
         catch
         {
