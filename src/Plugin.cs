@@ -66,7 +66,7 @@ namespace ServerLoadingScreen
     {
      ResetClient();
      client=new ClientSession{Peer=peer,Started=Time.realtimeSinceStartup,Last=Time.realtimeSinceStartup,Gate=new JoinGate(Time.realtimeSinceStartup,5)};
-     Send(peer.m_rpc,Wire.Pack(1,client.Nonce,null));
+     Send(peer.m_rpc,Wire.Pack(Wire.Hello,client.Nonce,null));
      Logger.LogInfo("Requesting loading-screen manifest from confirmed server.");
     }
     TickClient(client);
@@ -79,12 +79,12 @@ namespace ServerLoadingScreen
     // Size bounds are checked before parsing: 16512 leaves room for a 16384-byte chunk plus the
     // message header and fields, and 22 is taken as the smallest packet that carries a message
     // type and nonce.
-    if(pkg.Size()>16512||pkg.Size()<22) throw new InvalidDataException();
+    if(pkg.Size()>Limits.Packet||pkg.Size()<22) throw new InvalidDataException();
     byte type;Guid n;using(var r=Wire.Open(pkg.GetArray(),out type,out n)){
      if(ZNet.instance.IsServer())
      {
       ServerSession s;if(!servers.TryGetValue(rpc,out s)||s.Failed)return;
-      if(type==1)
+      if(type==Wire.Hello)
       {
        Wire.End(r);if(s.Asked)return;s.Asked=true;
        // At most four sessions may be reading or holding a snapshot at once; a further requester
@@ -102,7 +102,7 @@ namespace ServerLoadingScreen
        // entries off the main thread.
        s.Loading=Task.Run(()=>ReadSnapshot(assetFolder,manifest,backgroundName,logoName));
       }
-      else if(type==3 && s.SentManifest && n==s.Nonce && s.Snapshot!=null)
+      else if(type==Wire.Request && s.SentManifest && n==s.Nonce && s.Snapshot!=null)
       {
        int slot=r.ReadByte();int offset=r.ReadInt32();Wire.End(r);
        // A chunk request must resume exactly where the server stopped for that slot, and only one
@@ -113,7 +113,7 @@ namespace ServerLoadingScreen
        // whether the session ends normally, times out or fails.
        if(s.Boost==null)s.Boost=SteamUploadBoost.TryCreate(peer.m_socket,transferRateKiB.Value,message=>Logger.LogInfo(message));
       }
-      else if(type==5 && s.SentManifest && n==s.Nonce)
+      else if(type==Wire.Complete && s.SentManifest && n==s.Nonce)
       {
        Wire.End(r);
        StopServerSession(s);
@@ -126,13 +126,13 @@ namespace ServerLoadingScreen
      if(c==null||c.Failed||c.Finished||c.Peer!=peer||!Current(c)||n!=c.Nonce)return;
      // A manifest with an empty background disables the screen. Otherwise the gate is rebuilt from
      // the original start time, so time already spent waiting counts toward the server's minimum.
-     if(type==2 && c.Manifest==null){c.Manifest=Wire.ReadManifest(r);c.Last=Time.realtimeSinceStartup;Logger.LogInfo("Received loading-screen manifest: background "+c.Manifest.Background.Length+" bytes, logo "+c.Manifest.Logo.Length+" bytes.");if(c.Manifest.Background.Length==0){FailClient("Server has no valid loading-screen assets.");return;}c.Gate=new JoinGate(c.Started,c.Manifest.MinimumDisplaySeconds);NextAsset(c);}
-     else if(type==4 && c.Transfer!=null)
+     if(type==Wire.Description && c.Manifest==null){c.Manifest=Wire.ReadManifest(r);c.Last=Time.realtimeSinceStartup;Logger.LogInfo("Received loading-screen manifest: background "+c.Manifest.Background.Length+" bytes, logo "+c.Manifest.Logo.Length+" bytes.");if(c.Manifest.Background.Length==0){FailClient("Server has no valid loading-screen assets.");return;}c.Gate=new JoinGate(c.Started,c.Manifest.MinimumDisplaySeconds);NextAsset(c);}
+     else if(type==Wire.Block && c.Transfer!=null)
      {
       int slot=r.ReadByte();int offset=r.ReadInt32();int length=r.ReadInt32();
       // The declared length is checked against the chunk limit before Exact allocates or reads
       // that many bytes.
-      Limits.Require(slot==c.Slot&&length>0&&length<=16384);var part=Wire.Exact(r,length);Wire.End(r);
+      Limits.Require(slot==c.Slot&&length>0&&length<=Limits.Chunk);var part=Wire.Exact(r,length);Wire.End(r);
       c.Transfer.Append(offset,part);c.Last=Time.realtimeSinceStartup;
       if(c.Transfer.Complete)
       {
@@ -169,10 +169,10 @@ namespace ServerLoadingScreen
     if(logoName.Length>0)AssetNames.Validate(logoName,true);
     // With no configured name the background falls back through png, jpg and jpeg in that order;
     // an empty result means none of them exists.
-    var b=Read(backgroundName.Length==0?"background.png":backgroundName,8*1024*1024,folder);
-    if(backgroundName.Length==0 && b.Length==0)b=Read("background.jpg",8*1024*1024,folder);
-    if(backgroundName.Length==0 && b.Length==0)b=Read("background.jpeg",8*1024*1024,folder);
-    var l=logoName.Length==0?Array.Empty<byte>():Read(logoName,2*1024*1024,folder);
+    var b=Read(backgroundName.Length==0?"background.png":backgroundName,Limits.Background,folder);
+    if(backgroundName.Length==0 && b.Length==0)b=Read("background.jpg",Limits.Background,folder);
+    if(backgroundName.Length==0 && b.Length==0)b=Read("background.jpeg",Limits.Background,folder);
+    var l=logoName.Length==0?Array.Empty<byte>():Read(logoName,Limits.Logo,folder);
     m.Background=Asset.From(b,false);m.Logo=Asset.From(l,true);m.Validate();return new Snapshot{Manifest=m,Bytes=new[]{b,l}};
    }catch{var none=new Manifest{ServerId=m.ServerId};none.Validate();return new Snapshot{Manifest=none,Bytes=new[]{Array.Empty<byte>(),Array.Empty<byte>()}};}
   }
@@ -209,17 +209,17 @@ namespace ServerLoadingScreen
     if(s.Snapshot==null||s.Peer.m_socket.GetSendQueueSize()>507904)continue;
     if(!s.SentManifest)
     {
-     Send(kv.Key,Wire.Pack(2,s.Nonce,w=>Wire.WriteManifest(w,s.Snapshot.Manifest)));s.SentManifest=true;Logger.LogInfo(s.Snapshot.Manifest.Background.Length==0?"Sent disabled manifest (missing/invalid assets).":"Sent loading-screen manifest.");
+     Send(kv.Key,Wire.Pack(Wire.Description,s.Nonce,w=>Wire.WriteManifest(w,s.Snapshot.Manifest)));s.SentManifest=true;Logger.LogInfo(s.Snapshot.Manifest.Background.Length==0?"Sent disabled manifest (missing/invalid assets).":"Sent loading-screen manifest.");
      // After a disabled manifest there is nothing to stream, so the session ends here.
      if(s.Snapshot.Manifest.Background.Length==0){s.Snapshot=null;s.Failed=true;continue;}
     }
     for(int burst=0;burst<16 && s.Slot>=0;burst++)
     {
-     int slot=s.Slot,offset=s.Offsets[slot];var data=s.Snapshot.Bytes[slot];int n=Math.Min(16384,data.Length-offset);
+     int slot=s.Slot,offset=s.Offsets[slot];var data=s.Snapshot.Bytes[slot];int n=Math.Min(Limits.Chunk,data.Length-offset);
      // Each tick sends at most 16 chunks of 16 KiB, i.e. 256 KiB, and stops early when the queue
      // would pass 512 KiB or the budget is spent.
-     if(s.Peer.m_socket.GetSendQueueSize()>524288-n || !sendBudget.TrySpend(now,n))break;
-     Send(kv.Key,Wire.Pack(4,s.Nonce,w=>{w.Write((byte)slot);w.Write(offset);w.Write(n);w.Write(data,offset,n);}));
+     if(s.Peer.m_socket.GetSendQueueSize()>SendBudget.QueueLimit-n || !sendBudget.TrySpend(now,n))break;
+     Send(kv.Key,Wire.Pack(Wire.Block,s.Nonce,w=>{w.Write((byte)slot);w.Write(offset);w.Write(n);w.Write(data,offset,n);}));
      // Clearing Slot ends the burst; the client must send a new request before the next asset is
      // streamed.
      s.Offsets[slot]+=n;s.Last=now;if(s.Offsets[slot]==data.Length)s.Slot=-1;
@@ -249,7 +249,7 @@ namespace ServerLoadingScreen
    // to release its session and Steam boost.
    if(c.Slot==2)
    {
-    Send(c.Peer.m_rpc,Wire.Pack(5,c.Nonce,null));c.Finished=true;Logger.LogInfo("Loading-screen assets ready after "+ (Time.realtimeSinceStartup-c.Started).ToString("F1")+" seconds.");
+    Send(c.Peer.m_rpc,Wire.Pack(Wire.Complete,c.Nonce,null));c.Finished=true;Logger.LogInfo("Loading-screen assets ready after "+ (Time.realtimeSinceStartup-c.Started).ToString("F1")+" seconds.");
     if(!c.Join)Logger.LogInfo("Loading already ended; verified cached images will be reused on the next join.");
     return;
    }
@@ -259,7 +259,7 @@ namespace ServerLoadingScreen
   }
   static void Request(ClientSession c)
   {
-   Send(c.Peer.m_rpc,Wire.Pack(3,c.Nonce,w=>{w.Write((byte)c.Slot);w.Write(c.Transfer.Offset);}));
+   Send(c.Peer.m_rpc,Wire.Pack(Wire.Request,c.Nonce,w=>{w.Write((byte)c.Slot);w.Write(c.Transfer.Offset);}));
   }
   static void Send(ZRpc rpc,byte[] bytes){rpc.Invoke(RpcName,new object[]{new ZPackage(bytes)});}
   void Draw(Hud hud)
