@@ -18,7 +18,7 @@ namespace ServerLoadingScreen
   ConfigEntry<float> logoWidth,logoX,logoY,minimumDisplaySeconds;
   ConfigEntry<int> transferRateKiB;
   ConfigEntry<LoadingAnimation> loadingAnimation;
-  readonly Dictionary<ZRpc,ServerSession> servers=new Dictionary<ZRpc,ServerSession>();
+  readonly Dictionary<ZRpc,ServerSession> serverSessions=new Dictionary<ZRpc,ServerSession>();
   ClientSession client;
   DiskCache cache;readonly LoadingView view=new LoadingView();string assetFolder="";
   int firstSender;readonly SendBudget sendBudget=new SendBudget();
@@ -80,18 +80,18 @@ namespace ServerLoadingScreen
     // message header and fields, and 22 is taken as the smallest packet that carries a message
     // type and nonce.
     if(pkg.Size()>Limits.Packet||pkg.Size()<22) throw new InvalidDataException();
-    byte type;Guid n;using(var r=Wire.Open(pkg.GetArray(),out type,out n)){
+    byte type;Guid nonce;using(var r=Wire.Open(pkg.GetArray(),out type,out nonce)){
      if(ZNet.instance.IsServer())
      {
-      ServerSession s;if(!servers.TryGetValue(rpc,out s)||s.Failed)return;
+      ServerSession s;if(!serverSessions.TryGetValue(rpc,out s)||s.Failed)return;
       if(type==Wire.Hello)
       {
        Wire.End(r);if(s.Asked)return;s.Asked=true;
        // At most four sessions may be reading or holding a snapshot at once; a further requester
        // is marked failed and never gets a manifest, so its client times out to the default
        // screen.
-       if(servers.Values.Count(x=>x.Loading!=null||x.Snapshot!=null)>=4){s.Failed=true;return;}
-       s.Nonce=n;s.Started=s.Last=Time.realtimeSinceStartup;
+       if(serverSessions.Values.Count(x=>x.Loading!=null||x.Snapshot!=null)>=4){s.Failed=true;return;}
+       s.Nonce=nonce;s.Started=s.Last=Time.realtimeSinceStartup;
        // The config is reloaded on every request so edited files and settings apply to the next
        // joining player without restarting the server.
        Config.Reload();
@@ -102,7 +102,7 @@ namespace ServerLoadingScreen
        // entries off the main thread.
        s.Loading=Task.Run(()=>ReadSnapshot(assetFolder,manifest,backgroundName,logoName));
       }
-      else if(type==Wire.Request && s.SentManifest && n==s.Nonce && s.Snapshot!=null)
+      else if(type==Wire.Request && s.SentManifest && nonce==s.Nonce && s.Snapshot!=null)
       {
        int slot=r.ReadByte();int offset=r.ReadInt32();Wire.End(r);
        // A chunk request must resume exactly where the server stopped for that slot, and only one
@@ -113,7 +113,7 @@ namespace ServerLoadingScreen
        // whether the session ends normally, times out or fails.
        if(s.Boost==null)s.Boost=SteamUploadBoost.TryCreate(peer.m_socket,transferRateKiB.Value,message=>Logger.LogInfo(message));
       }
-      else if(type==Wire.Complete && s.SentManifest && n==s.Nonce)
+      else if(type==Wire.Complete && s.SentManifest && nonce==s.Nonce)
       {
        Wire.End(r);
        StopServerSession(s);
@@ -123,7 +123,7 @@ namespace ServerLoadingScreen
      var c=client;
      // Responses are ignored unless they come from the current server peer and echo this session's
      // nonce, so replies meant for an earlier connection are dropped.
-     if(c==null||c.Failed||c.Finished||c.Peer!=peer||!Current(c)||n!=c.Nonce)return;
+     if(c==null||c.Failed||c.Finished||c.Peer!=peer||!Current(c)||nonce!=c.Nonce)return;
      // A manifest with an empty background disables the screen. Otherwise the gate is rebuilt from
      // the original start time, so time already spent waiting counts toward the server's minimum.
      if(type==Wire.Description && c.Manifest==null){c.Manifest=Wire.ReadManifest(r);c.Last=Time.realtimeSinceStartup;Logger.LogInfo("Received loading-screen manifest: background "+c.Manifest.Background.Length+" bytes, logo "+c.Manifest.Logo.Length+" bytes.");if(c.Manifest.Background.Length==0){FailClient("Server has no valid loading-screen assets.");return;}c.Gate=new JoinGate(c.Started,c.Manifest.MinimumDisplaySeconds);NextAsset(c);}
@@ -145,7 +145,7 @@ namespace ServerLoadingScreen
      }
     }
    }catch{if(ZNet.instance!=null&&ZNet.instance.IsServer())
-     {ServerSession failed;if(servers.TryGetValue(rpc,out failed))StopServerSession(failed);}
+     {ServerSession failed;if(serverSessions.TryGetValue(rpc,out failed))StopServerSession(failed);}
     else if(client!=null&&client.Peer==peer)FailClient("Invalid loading-screen response; using default.");}
   }
   sealed class Snapshot{public Manifest Manifest;public byte[][] Bytes;}
@@ -169,11 +169,11 @@ namespace ServerLoadingScreen
     if(logoName.Length>0)AssetNames.Validate(logoName,true);
     // With no configured name the background falls back through png, jpg and jpeg in that order;
     // an empty result means none of them exists.
-    var b=Read(backgroundName.Length==0?"background.png":backgroundName,Limits.Background,folder);
-    if(backgroundName.Length==0 && b.Length==0)b=Read("background.jpg",Limits.Background,folder);
-    if(backgroundName.Length==0 && b.Length==0)b=Read("background.jpeg",Limits.Background,folder);
-    var l=logoName.Length==0?Array.Empty<byte>():Read(logoName,Limits.Logo,folder);
-    m.Background=Asset.From(b,false);m.Logo=Asset.From(l,true);m.Validate();return new Snapshot{Manifest=m,Bytes=new[]{b,l}};
+    var background=Read(backgroundName.Length==0?"background.png":backgroundName,Limits.Background,folder);
+    if(backgroundName.Length==0 && background.Length==0)background=Read("background.jpg",Limits.Background,folder);
+    if(backgroundName.Length==0 && background.Length==0)background=Read("background.jpeg",Limits.Background,folder);
+    var logo=logoName.Length==0?Array.Empty<byte>():Read(logoName,Limits.Logo,folder);
+    m.Background=Asset.From(background,false);m.Logo=Asset.From(logo,true);m.Validate();return new Snapshot{Manifest=m,Bytes=new[]{background,logo}};
    }catch{var none=new Manifest{ServerId=m.ServerId};none.Validate();return new Snapshot{Manifest=none,Bytes=new[]{Array.Empty<byte>(),Array.Empty<byte>()}};}
   }
   void TickServer()
@@ -184,7 +184,7 @@ namespace ServerLoadingScreen
    sendBudget.RateBytesPerSecond=(transferRateKiB.Value<=0?1024:Math.Min(8192,transferRateKiB.Value))*1024;
    // The sessions are copied first because closed connections are removed from the dictionary
    // inside the loop.
-   var list=servers.ToArray();
+   var list=serverSessions.ToArray();
    for(int step=0;step<list.Length;step++)
    {
     // The start index rotates each tick so the shared send budget is not always spent on the same
@@ -192,7 +192,7 @@ namespace ServerLoadingScreen
     var kv=list[(step+firstSender)%list.Length];
     if(!kv.Value.Peer.m_rpc.IsConnected())
     {
-     StopServerSession(kv.Value);servers.Remove(kv.Key);
+     StopServerSession(kv.Value);serverSessions.Remove(kv.Key);
      continue;
     }
     var s=kv.Value;if(s.Failed||!s.Asked)continue;
@@ -311,8 +311,8 @@ namespace ServerLoadingScreen
   }
   void ClearServerSessions()
   {
-   foreach(var session in servers.Values) StopServerSession(session);
-   servers.Clear();
+   foreach(var session in serverSessions.Values) StopServerSession(session);
+   serverSessions.Clear();
   }
   void OnDestroy(){ResetClient();ClearServerSessions();harmony?.UnpatchAll(Id);self=null;}
   static byte[] Read(string name,int max,string folder)
@@ -339,7 +339,7 @@ namespace ServerLoadingScreen
     // The handler goes through self at call time, so a message that arrives after the plugin is
     // destroyed is ignored.
     peer.m_rpc.Register<ZPackage>(RpcName,(rpc,p)=>self?.Receive(peer,rpc,p));
-    if(ZNet.instance!=null&&ZNet.instance.IsServer())self.servers[peer.m_rpc]=new ServerSession{Peer=peer};
+    if(ZNet.instance!=null&&ZNet.instance.IsServer())self.serverSessions[peer.m_rpc]=new ServerSession{Peer=peer};
    }
   }
   [HarmonyPatch(typeof(Hud),"UpdateBlackScreen")]
